@@ -1,0 +1,55 @@
+using System;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+
+class PosClient
+{
+  readonly string _host;
+  readonly int _port;
+  TcpClient _client;
+  NetworkStream _stream;
+  public PosClient(string host, int port) { _host = host; _port = port; }
+
+  public async Task ConnectAsync()
+  {
+    try
+    {
+      // A failure to connect is swallowed, so the caller only sees it when Send writes nothing.
+      _client = new TcpClient();
+      await _client.ConnectAsync(_host, _port);
+      _stream = _client.GetStream();
+      // start a background reader loop
+      Task.Run(async () =>
+      {
+        var buf = new byte[1024];
+        while (_client.Connected)
+        {
+          var read = await _stream.ReadAsync(buf, 0, buf.Length);
+          // Zero bytes read means the remote side closed the connection.
+          if (read == 0) break;
+          for (var i = 0; i < read; i++)
+          {
+              Console.Write($"{buf[i]}, ");
+          }
+        }
+      });
+    }
+    catch(Exception)
+    {
+    }
+  }
+
+  public void Send(byte[] message)
+  {
+    // Messages sent before a connection exists are dropped without an error.
+    if (_client?.Connected ?? false)
+    {
+      foreach (var b in message)
+      {
+        Console.Write($"{b}, ");
+      }
+      _stream.Write(message, 0, message.Length);
+    }
+  }
+  public void Close() { _stream?.Close(); _client?.Close(); }
+}
