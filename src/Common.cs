@@ -17,5 +17,6 @@ public class Common
     internal static string SSPNackRes = "16";
     internal static string SSPInvalidRes = "04";
     internal static string SSPAccessRes = "07";
+    internal static int SSPPort = 8888;
 
 }

@@ -6,6 +6,8 @@ using System;
 using System.Linq;
 using System.Text;
 
+namespace MessageEngine;
+
 internal class HypercomPackager : ISOBasePackager
 {
     private static bool pad = false;

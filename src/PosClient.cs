@@ -8,6 +8,8 @@ class PosClient
   readonly int _port;
   TcpClient _client;
   NetworkStream _stream;
+  // Each chunk read is handed on, with the count of its bytes in the buffer.
+  public event Action<byte[], int> Received;
   public PosClient(string host, int port) { _host = host; _port = port; }
 
   public async Task ConnectAsync()
@@ -29,8 +31,9 @@ class PosClient
           if (read == 0) break;
           for (var i = 0; i < read; i++)
           {
-              Console.Write($"{buf[i]}, ");
+              Console.Error.Write($"{buf[i]}, ");
           }
+          Received?.Invoke(buf, read);
         }
       });
     }
@@ -46,7 +49,7 @@ class PosClient
     {
       foreach (var b in message)
       {
-        Console.Write($"{b}, ");
+        Console.Error.Write($"{b}, ");
       }
       _stream.Write(message, 0, message.Length);
     }

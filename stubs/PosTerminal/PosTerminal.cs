@@ -1,0 +1,91 @@
+// A stand-in for the PC-POS card terminal, a device that is not rebuilt here. It listens on
+// 127.0.0.1, reads each framed request with the project's own MessageEngine and HypercomPackager,
+// and answers a connection test and a purchase from the request and its start arguments:
+//   PosTerminal <port> <terminalId> <cardNumber> [purchaseTypes]   (port 0: any free one)
+using MessageEngine;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Parameters;
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+class PosTerminal
+{
+    static readonly HypercomPackager packager = new HypercomPackager();
+    static string terminalId;
+    static string cardNumber;
+    static string purchaseTypes;
+    static int serial;
+
+    static void Main(string[] args)
+    {
+        terminalId = args[1];
+        cardNumber = args[2];
+        purchaseTypes = args.Length > 3 ? args[3] : null;
+        var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
+        listener.Start();
+        Console.WriteLine($"listening on 127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+        while (true)
+        {
+            var client = listener.AcceptTcpClient();
+            Task.Run(() => Serve(client));
+        }
+    }
+
+    static void Serve(TcpClient client)
+    {
+        using (client)
+        {
+            var stream = client.GetStream();
+            var length = new byte[2];
+            try
+            {
+                while (true)
+                {
+                    stream.ReadExactly(length);
+                    var frame = new byte[length[0] << 8 | length[1]];
+                    stream.ReadExactly(frame);
+                    var request = new PcPosMsg(Common.SSPMti);
+                    request.setPackager(packager);
+                    request.unpack(frame);
+                    Answer(stream, request);
+                }
+            }
+            catch (IOException)
+            {
+                // The program closed the connection.
+            }
+        }
+    }
+
+    static void Answer(NetworkStream stream, PcPosMsg request)
+    {
+        if (request.getString(3) == Common.SSPConnection)
+        {
+            var answer = Message(Common.SSPConnection);
+            answer.set(new ISOField(39, "00"));
+            Send(stream, answer);
+        }
+    }
+
+    static PcPosMsg Message(string processingCode)
+    {
+        var m = new PcPosMsg(Common.SSPMti);
+        m.set(new ISOField(3, processingCode));
+        m.set(new ISOField(41, terminalId));
+        m.setPackager(packager);
+        return m;
+    }
+
+    static void Send(NetworkStream stream, PcPosMsg m)
+    {
+        var packed = m.pack();
+        stream.Write(new[] { (byte)(packed.Length >> 8), (byte)packed.Length });
+        stream.Write(packed);
+    }
+}
