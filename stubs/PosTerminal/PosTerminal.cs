@@ -71,6 +71,31 @@ class PosTerminal
             answer.set(new ISOField(39, "00"));
             Send(stream, answer);
         }
+        else if (request.getString(3) == Common.SSPPurchase)
+        {
+            var card = Message("000003");
+            var plain = Encoding.ASCII.GetBytes(cardNumber);
+            card.set(new ISOField(60, Convert.ToHexString(SHA256.HashData(plain))));
+            card.set(new ISOField(61, string.Join("-", Encrypt(plain))));
+            card.set(new ISOField(62, cardNumber.Substring(0, 6) + new string('*', cardNumber.Length - 10) + cardNumber.Substring(cardNumber.Length - 4)));
+            card.set(new ISOField(63, Convert.ToHexString(SHA1.HashData(plain))));
+            if (purchaseTypes != null)
+            {
+                card.set(new ISOField(57, purchaseTypes));
+            }
+            Send(stream, card);
+
+            var number = Interlocked.Increment(ref serial);
+            var result = Message(Common.SSPPurchase);
+            result.set(new ISOField(6, request.getString(4)));
+            result.set(new ISOField(11, number.ToString()));
+            result.set(new ISOField(37, DateTime.Now.ToString("yyMMdd") + number.ToString("D6")));
+            result.set(new ISOField(38, DateTime.Now.ToString("HHmmss")));
+            result.set(new ISOField(39, "00"));
+            result.set(new ISOField(46, DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss")));
+            result.set(new ISOField(54, request.getString(4)));
+            Send(stream, result);
+        }
     }
 
     static PcPosMsg Message(string processingCode)
@@ -80,6 +105,20 @@ class PosTerminal
         m.set(new ISOField(41, terminalId));
         m.setPackager(packager);
         return m;
+    }
+
+    // The card number zero-padded to whole blocks, DES-ECB with the protocol's all-zero key.
+    static byte[] Encrypt(byte[] plain)
+    {
+        var data = new byte[(plain.Length + 7) / 8 * 8];
+        plain.CopyTo(data, 0);
+        var des = new DesEngine();
+        des.Init(true, new KeyParameter(Common.SSPkey));
+        for (int i = 0; i < data.Length; i += 8)
+        {
+            des.ProcessBlock(data, i, data, i);
+        }
+        return data;
     }
 
     static void Send(NetworkStream stream, PcPosMsg m)

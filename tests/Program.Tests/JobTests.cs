@@ -81,4 +81,30 @@ public class JobTests : IClassFixture<TerminalFixture>
         Assert.Matches(@"\p{IsArabic}", answer.GetProperty("ResponseDescription").GetString());
         Assert.Equal(TerminalFixture.TerminalId, answer.GetProperty("TerminalId").GetString());
     }
+
+    [Theory]
+    [InlineData("sync", "000000001500")]
+    [InlineData("async", "000000002750")]
+    public void PurchasePrintsTheCardThenTheResult(string mode, string amount)
+    {
+        var lines = Run("telbebex", terminal.Lan, "purchase", mode, amount.TrimStart('0'));
+        Assert.Equal(2, lines.Length);
+        var card = JsonDocument.Parse(lines[0]).RootElement;
+        var result = JsonDocument.Parse(lines[1]).RootElement;
+        var plain = Encoding.ASCII.GetBytes(TerminalFixture.CardNumber);
+        Assert.Equal("603799******7890", card.GetProperty("CardNumberMask").GetString());
+        Assert.Equal(Convert.ToHexString(SHA1.HashData(plain)), card.GetProperty("CardNumberHash_Sha1").GetString());
+        Assert.Equal(Convert.ToHexString(SHA256.HashData(plain)), card.GetProperty("CardNumberHash_Sha2").GetString());
+        Assert.Equal(JsonValueKind.Null, card.GetProperty("CardNumberPlain").ValueKind);
+        Assert.Equal("500", card.GetProperty("PurchaseTypesDictionary").GetProperty("2").GetString());
+        Assert.Equal(TerminalFixture.TerminalId, card.GetProperty("TerminalId").GetString());
+
+        Assert.True(result.GetProperty("Success").GetBoolean());
+        Assert.Equal("00", result.GetProperty("ResponseCode").GetString());
+        Assert.Equal(amount, result.GetProperty("ReqAmount").GetString());
+        Assert.Equal(amount, result.GetProperty("AffectiveAmount").GetString());
+        Assert.Matches("^[0-9]{12}$", result.GetProperty("RRN").GetString());
+        Assert.Matches("^[0-9]{6}$", result.GetProperty("TraceNumber").GetString());
+        Assert.Equal(TerminalFixture.TerminalId, result.GetProperty("TerminalId").GetString());
+    }
 }
