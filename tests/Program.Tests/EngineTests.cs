@@ -3,7 +3,6 @@ using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
 using SSP1126.PcPos.Infrastructure;
 using System;
-using System.Linq;
 using System.Text;
 using Xunit;
 
