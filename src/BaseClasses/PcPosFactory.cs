@@ -79,8 +79,7 @@ namespace SSP1126.PcPos.BaseClasses
                 _posClient.Received += OnReceived;
                 _posClient.ConnectAsync().Wait();
             }
-            var packed = request.pack();
-            _posClient.Send(new[] { (byte)(packed.Length >> 8), (byte)packed.Length }.Concat(packed).ToArray());
+            _posClient.Send(Frame(request.pack()));
 
             if (_asyncType == AsyncType.ASync)
             {
@@ -88,6 +87,14 @@ namespace SSP1126.PcPos.BaseClasses
                 return null;
             }
             return WaitForResult();
+        }
+
+        /// <summary>
+        /// The packed message after its length, 2 bytes big-endian.
+        /// </summary>
+        internal static byte[] Frame(byte[] packed)
+        {
+            return new[] { (byte)(packed.Length >> 8), (byte)packed.Length }.Concat(packed).ToArray();
         }
 
         /// <summary>
@@ -119,9 +126,13 @@ namespace SSP1126.PcPos.BaseClasses
         private void OnReceived(byte[] buffer, int count)
         {
             _received.AddRange(buffer.Take(count));
-            while (_received.Count >= 2 && _received.Count >= 2 + (_received[0] << 8 | _received[1]))
+            while (_received.Count >= 2)
             {
                 var length = _received[0] << 8 | _received[1];
+                if (_received.Count < 2 + length)
+                {
+                    break;
+                }
                 var answer = new PcPosMsg(global::Common.SSPMti);
                 answer.setPackager(_pos.Pack);
                 answer.unpack(_received.GetRange(2, length).ToArray());

@@ -5,6 +5,7 @@
 using MessageEngine;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
+using SSP1126.PcPos.BaseClasses;
 using System;
 using System.IO;
 using System.Net;
@@ -123,8 +124,6 @@ class PosTerminal
 
     static void Send(NetworkStream stream, PcPosMsg m)
     {
-        var packed = m.pack();
-        stream.Write(new[] { (byte)(packed.Length >> 8), (byte)packed.Length });
-        stream.Write(packed);
+        stream.Write(PcPosFactory.Frame(m.pack()));
     }
 }

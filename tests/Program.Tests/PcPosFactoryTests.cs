@@ -27,8 +27,7 @@ public class PcPosFactoryTests
         {
             m.set(new ISOField(int.Parse(f[0]), f[1]));
         }
-        var packed = m.pack();
-        return new[] { (byte)(packed.Length >> 8), (byte)packed.Length }.Concat(packed).ToArray();
+        return PcPosFactory.Frame(m.pack());
     }
 
     [Fact]
