@@ -16,7 +16,7 @@ class PosClient
   {
     try
     {
-      // A failure to connect is swallowed, so the caller only sees it when Send writes nothing.
+      // A failure to connect is thrown on to the caller.
       _client = new TcpClient();
       await _client.ConnectAsync(_host, _port);
       _stream = _client.GetStream();
@@ -39,6 +39,7 @@ class PosClient
     }
     catch(Exception)
     {
+      throw;
     }
   }
 

@@ -47,6 +47,7 @@ internal class TelbebexPcPos
                     if (args.Length < 5)
                     {
                         Console.WriteLine("Amount is required for purchase.");
+                        Environment.ExitCode = 1;
                         return;
                     }
 
@@ -65,6 +66,7 @@ internal class TelbebexPcPos
         catch (Exception ex)
         {
             Console.WriteLine("An error occurred: " + ex.Message);
+            Environment.ExitCode = 1;
         }
         finally
         {
@@ -78,7 +80,7 @@ internal class TelbebexPcPos
         {
             _pcPosFactory.Dispose();
             _pcPosFactory = null;
-            Environment.Exit(0);
+            Environment.Exit(Environment.ExitCode);
         }
     }
 

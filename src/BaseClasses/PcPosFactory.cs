@@ -77,7 +77,7 @@ namespace SSP1126.PcPos.BaseClasses
             {
                 _posClient = new PosClient(_host, _port);
                 _posClient.Received += OnReceived;
-                _posClient.ConnectAsync().Wait();
+                _posClient.ConnectAsync().GetAwaiter().GetResult();
             }
             _posClient.Send(Frame(request.pack()));
 

@@ -82,6 +82,12 @@ public class JobTests : IClassFixture<TerminalFixture>
         Assert.Equal(TerminalFixture.TerminalId, answer.GetProperty("TerminalId").GetString());
     }
 
+    [Fact]
+    public void ConnectionTestWithNothingListeningSaysSoAtOnce()
+    {
+        Assert.StartsWith("An error occurred: ", Assert.Single(Run("telbebex", "127.0.0.1:1", "test")));
+    }
+
     [Theory]
     [InlineData("sync", "000000001500")]
     [InlineData("async", "000000002750")]
