@@ -24,7 +24,6 @@ abstract class PcPos
     // Resets the exchange flags so a reply from an earlier message is not taken for this one.
     WaitForAckNak = false;
     DataReceived = false;
-    var id = SSPPosResult == null ? "" : SSPPosResult.Id.ToString();
 
     PcPosMsg m = new PcPosMsg(Common.SSPMti);
 
@@ -35,15 +34,15 @@ abstract class PcPos
     m.set(new ISOField(49, Common.SSPCurrency));//currency code
     // The packager must be attached before mac_pack, otherwise there is nothing to pack.
     m.setPackager(Pack);
-    var n = m.mac_pack();
-    if (n == null)
+    var packed = m.mac_pack();
+    if (packed == null)
     {
       throw new InvalidOperationException("mac_pack returned null, check Packager and message initialization.");
     }
 
     // The MAC goes into field 64 after packing, so any field set after this line would not be
     // covered by it.
-    var mac = ISOUtil.CalculateMAC(Common.SSPkey, n);
+    var mac = ISOUtil.CalculateMAC(Common.SSPkey, packed);
     m.set(new ISOBinaryField(64, mac));
     // An empty header keeps extra bytes out of the frame sent to the terminal.
     m.setHeader(new byte[0]);
@@ -57,7 +56,6 @@ abstract class PcPos
   /// </summary>
   internal PcPosMsg CreatePcStarterPurchase(string mainAmount, string amounts, string additionalData, string referenceData, string ValidTerminalID = null, string PurchaseID = null, string ReserveData = null, int ReserveFlag=-1, string field63 = null)
   {
-    var id = SSPPosResult == null ? "" : SSPPosResult.Id.ToString();
     WaitForAckNak = false;
     DataReceived = false;
     PcPosMsg m = new PcPosMsg(Common.SSPMti);
@@ -81,7 +79,7 @@ abstract class PcPos
     {
       // Additional amounts always end in a comma, e.g. "1000,2000" is sent as "1000,2000,".
       var last = amounts[amounts.Length - 1];
-      if (last != Convert.ToChar(","))
+      if (last != ',')
       {
         amounts += ",";
       }
@@ -92,7 +90,7 @@ abstract class PcPos
 
     //additional data
     var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-    m.set(new ISOField(57, (version.ToString())));
+    m.set(new ISOField(57, version.ToString()));
 
     // purchase ID
     if (PurchaseID != null && PurchaseID.Trim() != string.Empty)
@@ -124,22 +122,21 @@ abstract class PcPos
     return m;
   }
 
-    internal MessageEngine.HypercomPackager Pack { get; set; }
+    internal HypercomPackager Pack { get; set; }
     internal bool WaitForAckNak;
   internal bool DataReceived;
-  internal SSP1126.PcPos.Infrastructure.PosResult SSPPosResult;
+  internal PosResult SSPPosResult;
     private static PcPosFactory _PcPosFactory;
     /// <summary>
     /// The factory is created once and shared by all instances.
     /// </summary>
-    internal SSP1126.PcPos.Infrastructure.PosResult testConnecttion()
+    internal PosResult testConnecttion()
     {
     if (_PcPosFactory is null)
     {
-      _PcPosFactory = new SSP1126.PcPos.BaseClasses.PcPosFactory();
+      _PcPosFactory = new PcPosFactory();
     }
-    var res = _PcPosFactory.ConnectionTest();
-    return res;
+    return _PcPosFactory.ConnectionTest();
     }
 
     /// <summary>
