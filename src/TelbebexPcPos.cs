@@ -20,8 +20,8 @@ internal class TelbebexPcPos
             _pcPosFactory = new PcPosFactory();
         }
 
-        _pcPosFactory.CardSwiped += _PosClient_CardSwiped;
-        _pcPosFactory.PosResultReceived += _PosClient_PosResultReceived;
+        _pcPosFactory.CardSwiped += _pcPosFactory_CardSwiped;
+        _pcPosFactory.PosResultReceived += _pcPosFactory_PosResultReceived;
 
         if (args.Length < 3)
         {
@@ -41,7 +41,7 @@ internal class TelbebexPcPos
             switch (command)
             {
                 case "test":
-                    PosResult testResult = _pcPosFactory.ConnectionTest();
+                    _pcPosFactory.ConnectionTest();
                     break;
                 case "purchase":
                     if (args.Length < 5)
@@ -51,7 +51,7 @@ internal class TelbebexPcPos
                         return;
                     }
 
-                    PosResult purchaseResult = _pcPosFactory.PcStarterPurchase(amount);
+                    _pcPosFactory.PcStarterPurchase(amount);
                     break;
                 default:
                     Console.WriteLine("Invalid command. Use 'test' or 'purchase'.");
@@ -84,7 +84,7 @@ internal class TelbebexPcPos
         }
     }
 
-    private void _PosClient_CardSwiped(PosResult posResult)
+    private void _pcPosFactory_CardSwiped(PosResult posResult)
     {
         _tracsactionType = _pcPosFactory.GetTransactionType();
 
@@ -123,7 +123,7 @@ internal class TelbebexPcPos
 
     }
 
-    private void _PosClient_PosResultReceived(PosResult posResult)
+    private void _pcPosFactory_PosResultReceived(PosResult posResult)
     {
         _tracsactionType = _pcPosFactory.GetTransactionType();
 
