@@ -471,39 +471,33 @@ internal class HypercomPackager : ISOBasePackager
         else if (pcPosMsg.getMTI() == Common.SSPMti && pcPosMsg.getString(39) == Common.SSPNoTransactionRes)
         {
             PosResult errorResult = new PosResult();
-            errorResult.ResponseCode = "08";
+            errorResult.ResponseCode = Common.SSPNoTransactionRes;
             errorResult.ResponseDescription = SSP1126.PcPos.Infrastructure.Common.GetResponseMessage(language, errorResult.ResponseCode);
             return errorResult;
         }
         else if (pcPosMsg.getMTI() == Common.SSPMti && pcPosMsg.getString(3) != null && pcPosMsg.getString(3).EndsWith("0003"))
         {
-            PosResult asPosResult = ConvertMsgToResult(pcPosMsg, language);
-            return asPosResult;
+            return ConvertMsgToResult(pcPosMsg, language);
         }
         else if (pcPosMsg.getMTI() == Common.SSPMti && pcPosMsg.getString(39) == Common.SSPAckRes)
         {
-            PosResult asPosResult = ConvertMsgToResult(pcPosMsg, language);
-            return asPosResult;
+            return ConvertMsgToResult(pcPosMsg, language);
         }
         else if (pcPosMsg.getMTI() == Common.SSPMti && pcPosMsg.getString(39) == Common.SSPNackRes)
         {
-            PosResult asPosResult = ConvertMsgToResult(pcPosMsg, language);
-            return asPosResult;
+            return ConvertMsgToResult(pcPosMsg, language);
         }
         else if (pcPosMsg.getMTI() == Common.SSPMti && pcPosMsg.getString(39) == Common.SSPInvalidRes)
         {
-            PosResult asPosResult = ConvertMsgToResult(pcPosMsg, language);
-            return asPosResult;
+            return ConvertMsgToResult(pcPosMsg, language);
         }
         else if (pcPosMsg.getMTI() == Common.SSPMti && pcPosMsg.getString(39) == Common.SSPAccessRes)
         {
-            PosResult asPosResult = ConvertMsgToResult(pcPosMsg, language);
-            return asPosResult;
+            return ConvertMsgToResult(pcPosMsg, language);
         }
         else if (pcPosMsg.getMTI() == Common.SSPMti && pcPosMsg.getString(39) == Common.SSPNoTransactionRes)
         {
-            PosResult asPosResult = ConvertMsgToResult(pcPosMsg, language);
-            return asPosResult;
+            return ConvertMsgToResult(pcPosMsg, language);
         }
         else if (!pcPosMsg.hasField(3))
         {
@@ -514,8 +508,7 @@ internal class HypercomPackager : ISOBasePackager
         }
         else
         {
-            PosResult asPosResult = ConvertMsgToResult(pcPosMsg, language);
-            return asPosResult;
+            return ConvertMsgToResult(pcPosMsg, language);
         }
     }
 
