@@ -596,16 +596,15 @@ internal class HypercomPackager : ISOBasePackager
                 {
                     try
                     {
-                        string appKey = ConfigurationManager.AppSettings[appSetting.ToString()];
-                        string[] array = appKey.Split('-');
-                        byte[] array2 = array.Select(s => Convert.ToByte(s)).ToArray();
-                        string[] array3 = Encoding.ASCII.GetString(SSP1126.PcPos.Infrastructure.Common.Decryption(array2, key)).Split('-');
-                        int j = 0;
-                        string text2 = array3[0];
-                        int.TryParse(array3[1], out j);
-                        string pan1 = array3[2];
-                        string[] arrayPan1 = pan1.Split('\0');
-                        if (string.Compare(plain, j, arrayPan1[0], 0, arrayPan1[0].Length) == 0)
+                        string settingValue = ConfigurationManager.AppSettings[appSetting.ToString()];
+                        string[] settingParts = settingValue.Split('-');
+                        byte[] settingBytes = settingParts.Select(s => Convert.ToByte(s)).ToArray();
+                        string[] panSetting = Encoding.ASCII.GetString(SSP1126.PcPos.Infrastructure.Common.Decryption(settingBytes, key)).Split('-');
+                        int offset = 0;
+                        int.TryParse(panSetting[1], out offset);
+                        string paddedPan = panSetting[2];
+                        string[] panParts = paddedPan.Split('\0');
+                        if (string.Compare(plain, offset, panParts[0], 0, panParts[0].Length) == 0)
                         {
                             posResult.CardNumberPlain = plain;
                             break;
